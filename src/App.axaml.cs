@@ -33,13 +33,9 @@ public partial class App : Avalonia.Application
             // Shutdown itself.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-            // Portal API adresi
-            Settings.EndPointUrl = "https://webapi.solveren.example/api";
-            Settings.SocketUrl = "https://socket.solveren.example";
-
-            // Portal API adresi
-            Settings.EndPointUrl = "https://webapi.solveren.example/api";
-            Settings.SocketUrl = "https://socket.solveren.example";
+            // Portal API adresi (ortam değişkenleriyle bu makineye yönlendirilebilir)
+            Settings.EndPointUrl = Environment.GetEnvironmentVariable("SOLVEREN_ENDPOINT_URL") ?? "https://webapi.solveren.example/api";
+            Settings.SocketUrl = Environment.GetEnvironmentVariable("SOLVEREN_SOCKET_URL") ?? "https://socket.solveren.example";
 
             // Otomatik güncelleme servisi
             _updateService = new UpdateService();
@@ -227,6 +223,7 @@ public partial class App : Avalonia.Application
 
             var settingsWindow = new SettingsWindow();
             await settingsWindow.ShowDialog(desktop.MainWindow);
+            (desktop.MainWindow as Window1)?.ApplyNoSleepMode();
             // Logging out from settings ends the app entirely.
             if (settingsWindow.LogoutRequested)
             {
@@ -251,9 +248,8 @@ public partial class App : Avalonia.Application
     /// </summary>
     private static void ApplyHiddenStart(Window1 mainWindow)
     {
-        // The window is not shown here. These values make its first appearance minimized, off the
-        // taskbar and unfocused, and the Opened handler then hides it and restores the normal
-        // values.
+        // These values make its first appearance minimized, off the taskbar and unfocused, and
+        // the Opened handler then hides it and restores the normal values.
         mainWindow.ShowActivated = false;
         mainWindow.ShowInTaskbar = false;
         mainWindow.WindowState = WindowState.Minimized;
@@ -270,6 +266,7 @@ public partial class App : Avalonia.Application
             mainWindow.Opened -= once;
         };
         mainWindow.Opened += once;
+        mainWindow.Show();
     }
 
     private void ShowMainWindow()

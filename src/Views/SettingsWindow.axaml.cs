@@ -264,7 +264,7 @@ public partial class SettingsWindow : Window
             {
                 var result = await Services.TimeSyncService.Instance.CheckOnceAsync();
                 // Only an in-sync result writes text; other statuses leave the label empty.
-                if (result.Status == Services.TimeSyncStatus.InSync)
+                if (result.Status == Services.TimeSyncStatus.Ok)
                     lblTimeInfo.Text = $"Saat doğru. Fark: {result.UtcDiffSeconds:F0} saniye.";
             }
             else
