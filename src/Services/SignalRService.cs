@@ -635,7 +635,8 @@ public class SignalRService : IAsyncDisposable
             ReceivedAnnouncement? announcement;
             lock (_announcementListLock)
             {
-                announcement = AnnouncementList.FirstOrDefault(a => a.Durum == AnonsDurumu.Pending);
+                // Liste en yeni başta tutulur; kuyruk sırası için en eski bekleyen (sondaki) alınır.
+                announcement = AnnouncementList.LastOrDefault(a => a.Durum == AnonsDurumu.Pending);
             }
             if (announcement is null) return;
 

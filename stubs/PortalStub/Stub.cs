@@ -32,9 +32,19 @@ public class StubAnnouncement
     public DateTime? ForverdedDate { get; set; }
     public DateTime? AnnouncementDate { get; set; }
     public bool Kiosk { get; set; }
+    /// <summary>
+    /// Each report as "channel:kind", e.g. "portal:forverded" or "kiosk:success".
+    /// </summary>
+    public List<string> Reports { get; } = new();
+
+    public void Record(string channel, bool success)
+    {
+        lock (Reports) Reports.Add($"{channel}:{(success ? "success" : "forverded")}");
+        if (success) AnnouncementDate = DateTime.Now; else ForverdedDate = DateTime.Now;
+    }
 }
 
-public record AnnounceRequest(string StudentFullName, int? ClientId, double? AgeMinutes, string? Event, string? Target, bool? Push);
+public record AnnounceRequest(string StudentFullName, int? ClientId, double? AgeMinutes, string? Event, string? Target, bool? Push, Guid? GuidId);
 public record ReportRequest(int StudentMovementId, int ClientId, Guid? GuidId);
 
 public class StubState
@@ -95,8 +105,7 @@ public class KioskHub(StubState state) : Hub
     {
         Console.WriteLine($"[hub /signalr] ReportAnnouncement{(success ? "Success" : "Forverded")}({guidId}, {clientId})");
         var a = state.Announcements.Values.FirstOrDefault(x => x.GuidId == guidId);
-        if (a is null) return;
-        if (success) a.AnnouncementDate = DateTime.Now; else a.ForverdedDate = DateTime.Now;
+        a?.Record("kiosk", success);
     }
 }
 
@@ -199,7 +208,7 @@ public static class Stub
         {
             if (Authorized(request) is null) return Results.Unauthorized();
             if (!state.Announcements.TryGetValue(req.StudentMovementId, out var a)) return Results.Json(new { success = false, errorMessage = "Anons bulunamadı" });
-            if (success) a.AnnouncementDate = DateTime.Now; else a.ForverdedDate = DateTime.Now;
+            a.Record("portal", success);
             return Results.Json(new { success = true });
         }
 
@@ -225,7 +234,7 @@ public static class Stub
             var a = new StubAnnouncement
             {
                 Id = id,
-                GuidId = Guid.NewGuid(),
+                GuidId = req.GuidId ?? Guid.NewGuid(),
                 ClientId = req.ClientId ?? 1,
                 StudentFullName = req.StudentFullName,
                 ProcessDate = DateTime.SpecifyKind((toKiosk ? DateTime.Now : DateTime.UtcNow.AddHours(TrUtcOffsetHours)) - age, DateTimeKind.Unspecified),
