@@ -249,7 +249,8 @@ public partial class App : Avalonia.Application
     private static void ApplyHiddenStart(Window1 mainWindow)
     {
         // These values make its first appearance minimized, off the taskbar and unfocused, and
-        // the Opened handler then hides it and restores the normal values.
+        // the Opened handler then hides it and restores the normal values. The hide is posted:
+        // Opened is raised while Show is still running, which would show the window again.
         mainWindow.ShowActivated = false;
         mainWindow.ShowInTaskbar = false;
         mainWindow.WindowState = WindowState.Minimized;
@@ -259,7 +260,7 @@ public partial class App : Avalonia.Application
         EventHandler? once = null;
         once = (_, _) =>
         {
-            mainWindow.Hide();
+            Avalonia.Threading.Dispatcher.UIThread.Post(mainWindow.Hide);
             mainWindow.WindowState = WindowState.Normal;
             mainWindow.ShowInTaskbar = true;
             mainWindow.ShowActivated = true;

@@ -113,7 +113,13 @@ namespace ClassroomCrossApp.Views
 
         private void Respond(bool accepted)
         {
-            if (_responded) return;
+            // After an answer only ShowError's "Kapat" (the No button) is enabled: it closes the
+            // window without a second answer.
+            if (_responded)
+            {
+                if (!accepted) Close();
+                return;
+            }
             _responded = true;
             if (accepted)
             {

@@ -80,6 +80,7 @@ public class SettingsTests
                 Click(toast, "btnYes");
                 await Portal.WaitUntil(() => Find<TextBlock>(toast, "lblTitle").Text == "Bu platformda otomatik saat ayarı desteklenmiyor.", what: "desteklenmiyor");
                 Click(toast, "btnNo");
+                Assert.False(toast.IsVisible);
             }
 
             await using (await Portal.StartAsync())
