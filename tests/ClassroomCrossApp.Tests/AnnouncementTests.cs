@@ -82,6 +82,21 @@ public class AnnouncementTests
     }
 
     [AvaloniaFact]
+    public async Task A_new_announcement_cuts_the_wait_short_when_that_setting_is_on()
+    {
+        await using var portal = await Portal.StartAsync();
+        GlobalSettings.AppSetting.BilgiEkrandaBeklemeSuresi = 30;
+        GlobalSettings.AppSetting.YeniAnonsGelirseBeklemeSuresiniDikkateAlma = true;
+        await using var client = await Client.ConnectAsync(portal);
+
+        await portal.AnnounceAsync(new { studentFullName = "Bir" });
+        await Portal.WaitUntil(() => client.Shown.Count == 1);
+        await portal.AnnounceAsync(new { studentFullName = "İki" });
+
+        await Portal.WaitUntil(() => client.Shown.Count == 2, seconds: 5, what: "bekleme kısaltılması");
+    }
+
+    [AvaloniaFact]
     public async Task Only_history_and_live_entries_under_ten_minutes_are_voiced()
     {
         await using var portal = await Portal.StartAsync();
