@@ -1,3 +1,5 @@
+// Stand-in for the school portal and a kiosk's local server (see Program.cs): its state, hubs,
+// discovery responder and endpoints.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
