@@ -83,7 +83,14 @@ public partial class Window1 : Window
         _hideCts?.Cancel();
         lblStudentName.Text = announcement.StudentFullName;
         lblCountdown.Text = GlobalSettings.AppSetting.BilgiEkrandaBeklemeSuresi.ToString();
-        if (!IsVisible) Show();
+        if (!IsVisible)
+        {
+            // On X11 the full-screen state is lost while the window is hidden, so it is set again
+            // after Show, as App.ShowMainWindow does.
+            Show();
+            SystemDecorations = SystemDecorations.None;
+            WindowState = WindowState.FullScreen;
+        }
         if (GlobalSettings.AppSetting.IsTopmostApp)
         {
             if (WindowState == WindowState.Minimized) WindowState = WindowState.FullScreen;

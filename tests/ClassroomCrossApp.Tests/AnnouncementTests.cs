@@ -48,12 +48,15 @@ public class AnnouncementTests
         var status = window.FindControl<TextBlock>("lblServerStatus")!;
         await Portal.WaitUntil(() => status.Text == "Sunucu: Bağlandı", what: "sunucu bağlantısı");
         window.Hide();
+        // X11 drops the full-screen state of a hidden window; the announcement sets it again.
+        window.WindowState = WindowState.Normal;
 
         var sent = await portal.AnnounceAsync(new { studentFullName = "Ayşe Yılmaz" });
         var name = window.FindControl<TextBlock>("lblStudentName")!;
         await Portal.WaitUntil(() => name.Text == "Ayşe Yılmaz", what: "anons gösterimi");
         Assert.True(window.IsVisible);
         Assert.True(window.Topmost);
+        Assert.Equal(WindowState.FullScreen, window.WindowState);
         Assert.NotEqual("", window.FindControl<TextBlock>("lblCountdown")!.Text);
         Assert.Contains(window.FindControl<ListBox>("lstAnnouncements")!.Items, i => ((ReceivedAnnouncement)i!).GuidId == sent.GuidId);
 
