@@ -195,8 +195,9 @@ public partial class App : Avalonia.Application
         {
             // Show first so a hidden window becomes visible before the mode is toggled.
             mainWindow.Show();
-            // Toggles between borderless full-screen and a normal decorated window.
-            if (mainWindow.WindowState == WindowState.FullScreen)
+            // Toggles between borderless full-screen and a normal decorated window. The mode is read
+            // from SystemDecorations, which survives a hide; on X11 a hidden window's WindowState reads Normal.
+            if (mainWindow.SystemDecorations == SystemDecorations.None)
             {
                 mainWindow.SystemDecorations = SystemDecorations.Full;
                 mainWindow.WindowState = WindowState.Normal;
@@ -214,11 +215,17 @@ public partial class App : Avalonia.Application
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && desktop.MainWindow != null)
         {
-            // The dialog needs a visible owner, so a hidden main window is shown first.
+            // The dialog needs a visible owner, so a hidden main window is shown first, the way
+            // "Göster" shows it. A modal dialog locks its owner's size on X11, where the window
+            // manager applies full screen a moment after Show, so that resize is awaited first
+            // (at most a second).
             if (!desktop.MainWindow.IsVisible)
             {
-                desktop.MainWindow.Show();
-                desktop.MainWindow.Activate();
+                var size = desktop.MainWindow.ClientSize;
+                var wasFullScreen = desktop.MainWindow.WindowState == WindowState.FullScreen;
+                ShowMainWindow();
+                for (var i = 0; i < 20 && !wasFullScreen && desktop.MainWindow.ClientSize == size; i++)
+                    await Task.Delay(50);
             }
 
             var settingsWindow = new SettingsWindow();

@@ -291,11 +291,13 @@ public class TimeSyncService
 					var serverStr = serverInPcLocalTz.ToString("dd.MM.yyyy HH:mm:ss");
 					_toast = new TimeSyncToastWindow(pcLocalStr, serverStr, OnToastResponse);
 					_toast.Closed += (_, _) => { _toast = null; };
-					_toast.Show(_ownerWindow);
+					// A hidden owner can't own a window; the toast is Topmost and off the taskbar by itself.
+					if (_ownerWindow.IsVisible) _toast.Show(_ownerWindow); else _toast.Show();
 				}
 				catch (Exception ex)
 				{
 					Log.HataLoguYaz($"ShowToast iç hata: {ex.Message}", "ShowToast", opId);
+					_toast = null;
 				}
 			});
 		}
@@ -319,11 +321,12 @@ public class TimeSyncService
 					_tzWarningToast = TimeSyncToastWindow.CreateTzWarning(tz.Id, offsetH, OnTzWarningResponse);
 					// Clearing both on close lets the next check warn again.
 					_tzWarningToast.Closed += (_, _) => { _tzWarningToast = null; _tzWarningActive = false; };
-					_tzWarningToast.Show(_ownerWindow);
+					if (_ownerWindow.IsVisible) _tzWarningToast.Show(_ownerWindow); else _tzWarningToast.Show();
 				}
 				catch (Exception ex)
 				{
 					Log.HataLoguYaz($"ShowTzWarningToast iç hata: {ex.Message}", "ShowTzWarningToast", opId);
+					_tzWarningToast = null;
 					_tzWarningActive = false;
 				}
 			});

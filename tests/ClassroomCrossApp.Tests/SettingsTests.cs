@@ -1,6 +1,9 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using System.Reflection;
 using ClassroomCrossApp.Core;
 using ClassroomCrossApp.Helpers;
 using ClassroomCrossApp.Services;
@@ -62,11 +65,48 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
+    public async Task Tray_brings_back_a_hidden_board_for_settings_and_toggles_its_window_mode()
+    {
+        await using var portal = await Portal.StartAsync();
+        portal.SignIn();
+        var app = (App)Application.Current!;
+        var board = new Window1();
+        // The headless session has no desktop lifetime, and its public setter is closed after setup.
+        var lifetime = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        lifetime.SetValue(app, new ClassicDesktopStyleApplicationLifetime { MainWindow = board });
+        void Tray(string item) => typeof(App).GetMethod($"TrayMenu_{item}_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(app, [null, EventArgs.Empty]);
+        // X11 drops the full-screen state of a hidden window; its decorations stay.
+        void Hide() { board.Hide(); board.WindowState = WindowState.Normal; }
+        try
+        {
+            board.Show();
+            Hide();
+            Tray("PencereModu");
+            Assert.Equal((true, SystemDecorations.Full, WindowState.Normal), (board.IsVisible, board.SystemDecorations, board.WindowState));
+            Hide();
+            Tray("PencereModu");
+            Assert.Equal((SystemDecorations.None, WindowState.FullScreen), (board.SystemDecorations, board.WindowState));
+
+            Hide();
+            Tray("Ayarlar");
+            Assert.Equal((true, SystemDecorations.None, WindowState.FullScreen), (board.IsVisible, board.SystemDecorations, board.WindowState));
+            await Portal.WaitUntil(() => board.OwnedWindows.OfType<SettingsWindow>().Any(), what: "ayarlar");
+            board.OwnedWindows.OfType<SettingsWindow>().Single().Close();
+        }
+        finally
+        {
+            lifetime.SetValue(app, null);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Time_check_reports_skew_wrong_zone_in_sync_and_no_source()
     {
         var zone = Environment.GetEnvironmentVariable("TZ");
+        // The board starts hidden, so the first toasts open without an owner.
         var owner = new Window();
-        owner.Show();
+        TimeSyncToastWindow? Toast(string field) => (TimeSyncToastWindow?)typeof(TimeSyncService)
+            .GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(TimeSyncService.Instance);
         try
         {
             Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul");
@@ -75,8 +115,8 @@ public class SettingsTests
                 var result = await new TimeSyncService(owner).CheckOnceAsync();
                 Assert.Equal(TimeSyncStatus.ClockSkew, result.Status);
                 Assert.InRange(result.UtcDiffSeconds, 590, 610);
-                await Portal.WaitUntil(() => owner.OwnedWindows.OfType<TimeSyncToastWindow>().Any(), what: "saat uyarısı");
-                var toast = owner.OwnedWindows.OfType<TimeSyncToastWindow>().Single();
+                await Portal.WaitUntil(() => Toast("_toast")?.IsVisible == true, what: "saat uyarısı");
+                var toast = Toast("_toast")!;
                 Click(toast, "btnYes");
                 await Portal.WaitUntil(() => Find<TextBlock>(toast, "lblTitle").Text == "Bu platformda otomatik saat ayarı desteklenmiyor.", what: "desteklenmiyor");
                 Click(toast, "btnNo");
@@ -93,6 +133,12 @@ public class SettingsTests
 
                 Environment.SetEnvironmentVariable("TZ", "Etc/GMT+5");
                 Assert.Equal(TimeSyncStatus.TzMismatch, (await TimeSyncService.Instance!.CheckOnceAsync()).Status);
+                await Portal.WaitUntil(() => Toast("_tzWarningToast")?.IsVisible == true, what: "saat dilimi uyarısı");
+                Click(Toast("_tzWarningToast")!, "btnNo");
+                // Once closed, the next check warns again, owned by the now visible board.
+                owner.Show();
+                await TimeSyncService.Instance.CheckOnceAsync();
+                await Portal.WaitUntil(() => owner.OwnedWindows.OfType<TimeSyncToastWindow>().Any(), what: "ikinci saat dilimi uyarısı");
             }
 
             Assert.Equal(TimeSyncStatus.NoSource, (await new TimeSyncService(owner).CheckOnceAsync()).Status);
