@@ -156,17 +156,19 @@ namespace ClassroomCrossApp.Services
             return null;
         }
 
-        public static void StartPeriodic(TimeSpan interval, CancellationToken ct, int port = DefaultDiscoveryPort)
+        public static void StartPeriodic(TimeSpan interval, CancellationToken ct, Action<KioskInfo> onDiscovered, int port = DefaultDiscoveryPort)
         {
             // Runs in the background and returns at once. Each round listens for 3000 ms and then
-            // waits interval, so rounds are about 3 s plus interval apart.
+            // waits interval, so rounds are about 3 s plus interval apart. Each kiosk found is
+            // handed to onDiscovered.
             _ = Task.Run(async () =>
             {
                 while (!ct.IsCancellationRequested)
                 {
                     try
                     {
-                        await DiscoverAsync(port: port, listenMs: 3000, ct: ct);
+                        var kiosk = await DiscoverAsync(port: port, listenMs: 3000, ct: ct);
+                        if (kiosk != null) onDiscovered(kiosk);
                     }
                     catch (Exception)
                     {

@@ -591,24 +591,24 @@ public class SignalRService : IAsyncDisposable
             : TimeSpan.Zero;
         announcement.Durum = elapsed > TimeSpan.FromMinutes(10) ? AnonsDurumu.Displayed : AnonsDurumu.Pending;
 
-        // Deduplicate: aynı GuidId zaten listede varsa yeniden ekleme
-        lock (_announcementListLock)
-        {
-            if (AnnouncementList.Any(a => a.GuidId == announcement.GuidId))
-            {
-                Log.CalismaLogu($"Dedup: GuidId={announcement.GuidId} zaten listede, atlanıyor", "HandleIncomingAnnouncement");
-                return;
-            }
-        }
-
+        // Deduplicate: aynı GuidId zaten listede varsa yeniden ekleme. Kontrol ve ekleme aynı
+        // kilit altında yapılır; iki bağlantıdan aynı anda gelen kopya ikinci kez eklenmez.
+        var isDuplicate = false;
         await Dispatcher.UIThread.InvokeAsync(() =>
         {
             lock (_announcementListLock)
             {
+                isDuplicate = AnnouncementList.Any(a => a.GuidId == announcement.GuidId);
+                if (isDuplicate) return;
                 AnnouncementList.Insert(0, announcement);
                 TrimAnnouncementList();
             }
         });
+        if (isDuplicate)
+        {
+            Log.CalismaLogu($"Dedup: GuidId={announcement.GuidId} zaten listede, atlanıyor", "HandleIncomingAnnouncement");
+            return;
+        }
 
         ConsoleMessageReceived?.Invoke($"Yeni anons: {announcement.StudentFullName} (toplam: {AnnouncementList.Count})");
         AnnouncementListRefreshed?.Invoke(AnnouncementList);
@@ -758,7 +758,8 @@ public class SignalRService : IAsyncDisposable
                 // SADECE eksikleri ekle (mevcut anonsları koruyoruz — ForverdedDate/AnnouncementDate kaybolmasın)
                 int addedCount = 0;
                 var sortedList = jsonList.OrderByDescending(x => x.Id).ToList();
-                // Koleksiyon UI thread'de ve lock altında güncellenir.
+                // Koleksiyon UI thread'de ve lock altında güncellenir. Eksik kayıt, liste en yeni
+                // başta kalsın diye Id sırasındaki yerine eklenir (kopukken kaçırılanlar başa).
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     lock (_announcementListLock)
@@ -767,7 +768,9 @@ public class SignalRService : IAsyncDisposable
                         {
                             if (!AnnouncementList.Any(a => a.GuidId == item.GuidId))
                             {
-                                AnnouncementList.Add(item);
+                                var index = 0;
+                                while (index < AnnouncementList.Count && AnnouncementList[index].Id > item.Id) index++;
+                                AnnouncementList.Insert(index, item);
                                 addedCount++;
                             }
                         }
@@ -870,7 +873,8 @@ public class SignalRService : IAsyncDisposable
                 int addedCount = 0;
                 // En yeni ProcessDate önce
                 var sortedList = jsonList.OrderByDescending(x => x.ProcessDate).ToList();
-                // Koleksiyon UI thread'de ve lock altında güncellenir.
+                // Koleksiyon UI thread'de ve lock altında güncellenir. Eksik kayıt ProcessDate
+                // sırasındaki yerine eklenir (kopukken kaçırılanlar başa).
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     lock (_announcementListLock)
@@ -879,7 +883,9 @@ public class SignalRService : IAsyncDisposable
                         {
                             if (!AnnouncementList.Any(a => a.GuidId == item.GuidId))
                             {
-                                AnnouncementList.Add(item);
+                                var index = 0;
+                                while (index < AnnouncementList.Count && AnnouncementList[index].ProcessDate > item.ProcessDate) index++;
+                                AnnouncementList.Insert(index, item);
                                 addedCount++;
                             }
                         }

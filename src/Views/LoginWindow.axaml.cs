@@ -46,7 +46,7 @@ public partial class LoginWindow : Window
     private async void BtnLogin_Click(object? sender, RoutedEventArgs e)
     {
         var username = txtUsername.Text?.Trim();
-        var password = txtPassword.Text?.Trim();
+        var password = txtPassword.Text;
 
         // Login always receives a non-null password; an empty one is still sent.
         if (password == null) password = "";
@@ -106,9 +106,10 @@ public partial class LoginWindow : Window
         finally
         {
             // Runs on every path, including after Close, so the button is never left disabled
-            // after a failed attempt.
+            // and the in-progress line never stays after a failed attempt.
             btnLogin.IsEnabled = true;
             btnLogin.Content = "Giriş Yap";
+            lblLoginInfo.IsVisible = false;
         }
     }
 

@@ -151,11 +151,19 @@ public partial class SettingsWindow : Window
     {
         if (!OperatingSystem.IsWindows()) return;
         
+        // An unknown status shows the button as "Yeniden Dene": it checks the status again and
+        // neither installs nor uninstalls.
+        if (_taskSchedulerStatus == WindowsTaskSchedulerHelper.InstallStatus.Unknown)
+        {
+            await RefreshTaskSchedulerStatusAsync();
+            return;
+        }
+
         btnTaskSchedulerToggle.IsEnabled = false;
         btnTaskSchedulerRefresh.IsEnabled = false;
         
-        // Only NotInstalled leads to install. Every other status, InstalledButDisabled included,
-        // leads to uninstall.
+        // Only NotInstalled leads to install. Installed and InstalledButDisabled lead to
+        // uninstall.
         var result = _taskSchedulerStatus == WindowsTaskSchedulerHelper.InstallStatus.NotInstalled
             ? await WindowsTaskSchedulerHelper.InstallAsync()
             : await WindowsTaskSchedulerHelper.UninstallAsync();
@@ -199,8 +207,8 @@ public partial class SettingsWindow : Window
         GlobalSettings.AppSetting.AnonsIcinKioskBaglan = chSignalROnKiosk.IsChecked == true;
         txtLocalServerKiosk.IsEnabled = chSignalROnKiosk.IsChecked == true;
         
-        // Blank text keeps the previously stored address. The address is saved only when this
-        // checkbox changes, not when the text is edited.
+        // Blank text keeps the previously stored address. The address is saved when this
+        // checkbox changes and, through the text box's TextChanged, when the text is edited.
         if (!string.IsNullOrWhiteSpace(txtLocalServerKiosk.Text))
             GlobalSettings.AppSetting.SocketUrlOnKiosk = txtLocalServerKiosk.Text.Trim();
 

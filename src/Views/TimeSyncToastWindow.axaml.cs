@@ -98,10 +98,12 @@ namespace ClassroomCrossApp.Views
                     if (primary != null)
                     {
                         var area = primary.WorkingArea;
-                        // Example: working area 1920x1040 at (0,0) and client 440x170 put the
-                        // window at (1460, 850), 20 from the bottom-right corner.
-                        int w = (int)this.ClientSize.Width;
-                        int h = (int)this.ClientSize.Height;
+                        // WorkingArea is in pixels and ClientSize in device-independent units, so
+                        // the size is multiplied by the scale. Example: working area 1920x1040 at
+                        // (0,0) and client 440x170 at 1.0 put the window at (1460, 850), 20 from
+                        // the bottom-right corner; at 1.5 it goes to (1240, 765).
+                        int w = (int)(this.ClientSize.Width * primary.Scaling);
+                        int h = (int)(this.ClientSize.Height * primary.Scaling);
                         this.Position = new Avalonia.PixelPoint(
                             area.X + area.Width - w - 20,
                             area.Y + area.Height - h - 20);

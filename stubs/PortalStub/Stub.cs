@@ -54,6 +54,7 @@ public class StubState
     public required List<StubUser> Users { get; init; }
     public ConcurrentDictionary<int, StubAnnouncement> Announcements { get; } = new();
     public ConcurrentDictionary<int, string> SavedSettings { get; } = new();
+    public ConcurrentDictionary<string, HubCallerContext> PortalConnections { get; } = new();
     private int _lastId;
     public int NextId() => Interlocked.Increment(ref _lastId);
 
@@ -81,7 +82,14 @@ public class PortalHub(StubState state) : Hub
         var user = state.UserForToken(Context.GetHttpContext()?.Request.Query["token"]);
         Console.WriteLine($"[hub /prosocket] bağlandı: {(user?.UserName ?? "GEÇERSİZ TOKEN")}");
         if (user is null) throw new HubException("Geçersiz token");
+        state.PortalConnections[Context.ConnectionId] = Context;
         return base.OnConnectedAsync();
+    }
+
+    public override Task OnDisconnectedAsync(Exception? exception)
+    {
+        state.PortalConnections.TryRemove(Context.ConnectionId, out _);
+        return base.OnDisconnectedAsync(exception);
     }
 
     public string AnnouncementListToCurrentDate(int clientId)
@@ -251,6 +259,13 @@ public static class Stub
                 await clients.All.SendAsync(toKiosk ? "receiveAnnouncement" : req.Event ?? "receiveAnnouncement", json);
             }
             return Results.Json(a);
+        });
+
+        // Drops every socket server connection, as an outage would; the program reconnects.
+        app.MapPost("/stub/drop", () =>
+        {
+            foreach (var connection in state.PortalConnections.Values) connection.GetHttpContext()?.Abort();
+            return Results.Ok();
         });
 
         app.MapPost("/stub/restart", async (string? target) =>

@@ -145,6 +145,13 @@ public class AnnouncementTests
         Assert.Equal(200, client.Service.AnnouncementList.Count);
         Assert.Equal(205, client.Service.AnnouncementList.First().Id);
         Assert.Equal(6, client.Service.AnnouncementList.Last().Id);
+
+        // One missed during an outage comes with the list on reconnecting: it goes first and is voiced.
+        var missed = await portal.AnnounceAsync(new { studentFullName = "Kaçırılan", push = false });
+        (await portal.Http.PostAsync("/stub/drop", null)).EnsureSuccessStatusCode();
+        await Portal.WaitUntil(() => missed.AnnouncementDate != null, what: "kaçırılan anons");
+        Assert.Equal(["Kaçırılan"], client.Shown);
+        Assert.Equal((206, 7), (client.Service.AnnouncementList.First().Id, client.Service.AnnouncementList.Last().Id));
     }
 
     [AvaloniaFact]

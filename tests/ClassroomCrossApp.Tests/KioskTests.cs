@@ -67,6 +67,13 @@ public class KioskTests
         Assert.Equal(["Kiosk Bağlanıyor...", "Kiosk aranıyor...", "Kiosk Bağlandı"], client.Statuses);
         GlobalSettings.LoadSettings();
         Assert.Equal(Portal.KioskAddress, GlobalSettings.AppSetting.SocketUrlOnKiosk);
+
+        // Periodic discovery hands on each kiosk it finds.
+        using var stop = new CancellationTokenSource();
+        var found = new TaskCompletionSource<KioskInfo>();
+        KioskDiscoveryService.StartPeriodic(TimeSpan.FromSeconds(1), stop.Token, kiosk => found.TrySetResult(kiosk));
+        Assert.Equal(Portal.KioskAddress, (await found.Task.WaitAsync(TimeSpan.FromSeconds(10))).Host);
+        stop.Cancel();
     }
 
     [AvaloniaFact]

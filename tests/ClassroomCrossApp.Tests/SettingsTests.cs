@@ -27,12 +27,14 @@ public class SettingsTests
         Find<CheckBox>(window, "chAnonsGelinceProgramOneGelsin").IsChecked = true;
         Find<CheckBox>(window, "chUykuModuEngelle").IsChecked = true;
         Find<CheckBox>(window, "chYeniAnonsGelirseBeklemeSuresiniDikkateAlma").IsChecked = true;
-        Find<TextBox>(window, "txtLocalServerKiosk").Text = " 10.77.0.2 ";
         Find<CheckBox>(window, "chSignalROnKiosk").IsChecked = true;
+        Find<TextBox>(window, "txtLocalServerKiosk").Text = " 10.77.0.2 ";
         Find<NumericUpDown>(window, "nmOgrenciAdAnonsTekrari").Value = 3;
         Find<NumericUpDown>(window, "nmBilgiEkranSuresi").Value = 20;
         Find<CheckBox>(window, "chOtomatikGizle").IsChecked = true;
         Find<ComboBox>(window, "cmbOtomatikKapanmaSuresi").SelectedIndex = 4;
+        // TextChanged comes through the dispatcher.
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
         window.Close();
 
         GlobalSettings.AppSetting = new AppSetting();
@@ -79,8 +81,9 @@ public class SettingsTests
         void Hide() { board.Hide(); board.WindowState = WindowState.Normal; }
         try
         {
-            board.Show();
-            Hide();
+            // A hidden start from the scheduler; the tray then brings the board back.
+            typeof(App).GetMethod("ApplyHiddenStart", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [board]);
+            await Portal.WaitUntil(() => !board.IsVisible, what: "gizli başlangıç");
             Tray("PencereModu");
             Assert.Equal((true, SystemDecorations.Full, WindowState.Normal), (board.IsVisible, board.SystemDecorations, board.WindowState));
             Hide();
