@@ -154,15 +154,15 @@ public partial class App : Avalonia.Application
     {
         try
         {
-            string portallFlagPath = IniFile.Read("LocalSettings", "LoginInfoPass");
+            string loginInfoPass = IniFile.Read("LocalSettings", "LoginInfoPass");
 
-            if (string.IsNullOrWhiteSpace(portallFlagPath))
+            if (string.IsNullOrWhiteSpace(loginInfoPass))
                 return Task.FromResult(false);
 
-            string str = Base64Helper.Decode(portallFlagPath);
-            var client = System.Text.Json.JsonSerializer.Deserialize<LoginClient>(
-                str,
-                new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            string json = Base64Helper.Decode(loginInfoPass);
+            var client = JsonSerializer.Deserialize<LoginClient>(
+                json,
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             if (client != null)
             {
@@ -172,7 +172,7 @@ public partial class App : Avalonia.Application
         }
         catch (Exception ex)
         {
-            Helpers.Log.HataLoguYaz(ex.ToString(),"App.TryAutoLogin");
+            Log.HataLoguYaz(ex.ToString(),"App.TryAutoLogin");
         }
 
         return Task.FromResult(false);

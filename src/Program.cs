@@ -55,7 +55,7 @@ internal static class Program
             // Settings must be loaded before the registry block reads AppSetting.
             GlobalSettings.LoadSettings();
 
-            Helpers.Log.CalismaLogu("AppVersion: " + AppVariable.AppVersion, "Program.Main");
+            Log.CalismaLogu("AppVersion: " + AppVariable.AppVersion, "Program.Main");
 
             // ── Linux AutoStart & Desktop Shortcut ──
             if (OperatingSystem.IsLinux())

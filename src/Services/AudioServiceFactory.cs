@@ -16,7 +16,7 @@ namespace ClassroomCrossApp.Services
         {
             Log.CalismaLogu("AudioService: LinuxAudioService (mpv/ffplay/mpg123/paplay)",
                             "AudioServiceFactory");
-            return new ClassroomCrossApp.Services.Audio.LinuxAudioService();
+            return new LinuxAudioService();
         }
     }
 }

@@ -163,7 +163,7 @@ public class TimeSyncService
 			if (diffSec >= ThresholdSeconds)
 			{
 				Log.CalismaLogu($"Saat farkı {diffSec:F0} sn, kullanıcıya soruluyor (set toast)", "CheckOnceAsync", opId);
-				var displaySw = System.Diagnostics.Stopwatch.StartNew();
+				var displaySw = Stopwatch.StartNew();
 				ShowToast(serverUtc.Value, serverInPcLocalTz, opId, displaySw);
 				// Returns before the zone test, so a wrong zone is only reported once the clock is
 				// within the threshold.

@@ -17,34 +17,34 @@ namespace ClassroomCrossApp.Static
         {
             get
             {
-                // version.txt → BaseDirectory. M2 paketi: düz publish yapısı; eski kurulum: AppFolderPath_WithoutSeparator.
+                // version.txt → BaseDirectory. Güncelleme paketi: düz publish yapısı; eski kurulum: AppFolderPath_WithoutSeparator.
                 if (_cachedVersion != null) return _cachedVersion;
                 string appDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-                string path = System.IO.Path.Combine(appDir, "version.txt");
+                string path = Path.Combine(appDir, "version.txt");
                 // Lookup order is version.txt in the base directory, then in
                 // AppFolderPath_WithoutSeparator, then the assembly version. Missing, empty or
                 // whitespace-only files are skipped.
-                if (System.IO.File.Exists(path))
+                if (File.Exists(path))
                 {
-                    string v = System.IO.File.ReadAllText(path).Trim();
+                    string v = File.ReadAllText(path).Trim();
                     if (!string.IsNullOrWhiteSpace(v))
                     {
                         _cachedVersion = v;
                         return _cachedVersion;
                     }
                 }
-                string fallback = System.IO.Path.Combine(AppFolderPath_WithoutSeparator, "version.txt");
+                string fallback = Path.Combine(AppFolderPath_WithoutSeparator, "version.txt");
                 // Skips reading the same file twice while both folders resolve to the same path.
-                if (fallback != path && System.IO.File.Exists(fallback))
+                if (fallback != path && File.Exists(fallback))
                 {
-                    string v2 = System.IO.File.ReadAllText(fallback).Trim();
+                    string v2 = File.ReadAllText(fallback).Trim();
                     if (!string.IsNullOrWhiteSpace(v2))
                     {
                         _cachedVersion = v2;
                         return _cachedVersion;
                     }
                 }
-                _cachedVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0.0";
+                _cachedVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0.0";
                 return _cachedVersion;
             }
         }

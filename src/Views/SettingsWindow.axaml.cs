@@ -101,7 +101,7 @@ public partial class SettingsWindow : Window
         GlobalSettings.SaveSettings();
     }
 
-    private async System.Threading.Tasks.Task RefreshTaskSchedulerStatusAsync()
+    private async Task RefreshTaskSchedulerStatusAsync()
     {
         if (!OperatingSystem.IsWindows()) return;
         
@@ -252,7 +252,7 @@ public partial class SettingsWindow : Window
         GlobalSettings.SaveSettings();
     }
 
-    private void BtnHesaptanCikis_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void BtnHesaptanCikis_Click(object? sender, RoutedEventArgs e)
     {
         // Clears the stored login so the next start asks for credentials again.
         IniFile.Write("LocalSettings", "LoginInfo", "");
@@ -280,7 +280,7 @@ public partial class SettingsWindow : Window
                 lblTimeInfo.Text = "TimeSync servisi henüz başlatılmadı.";
             }
         }
-        catch (Exception ex) { Helpers.Log.HataLoguYaz(ex.ToString(), nameof(BtnTimeSync_Click), ""); }
+        catch (Exception ex) { Log.HataLoguYaz(ex.ToString(), nameof(BtnTimeSync_Click), ""); }
         finally { btnTimeSync.IsEnabled = true; }
     }
 }
