@@ -240,7 +240,7 @@ namespace ClassroomCrossApp.Services
 
                 var result = new byte[4];
                 for (int i = 0; i < 4; i++)
-                    result[i] = (byte)(ipBytes[i] | (byte)~maskBytes[i]);
+                    result[i] = (byte)(ipBytes[i] | ~maskBytes[i]);
 
                 return new IPAddress(result);
             }

@@ -275,7 +275,7 @@ public class SignalRService : IAsyncDisposable
         // Sunucudan gelen restart komutu: sadece true gelirse RestartRequested fırlatılır.
         _connectionServer.On<bool>("restartApp", (shouldRestart) =>
         {
-            if (shouldRestart == true)
+            if (shouldRestart)
             {
                 Log.EventLogu("restartApp komutu alındı", "SignalRService");
                 RestartRequested?.Invoke();
@@ -354,7 +354,7 @@ public class SignalRService : IAsyncDisposable
         // Kiosk'tan gelen restart komutu: sadece true gelirse RestartRequested fırlatılır.
         _connectionKiosk.On<bool>("restartApp", (shouldRestart) =>
         {
-            if (shouldRestart == true)
+            if (shouldRestart)
             {
                 Log.EventLogu("restartApp komutu alındı (Kiosk)", "SignalRService");
                 RestartRequested?.Invoke();
@@ -437,7 +437,7 @@ public class SignalRService : IAsyncDisposable
             KioskInfo? kioskInfo = null;
             try
             {
-                kioskInfo = await KioskDiscoveryService.DiscoverAsync(5501, 3000, _cts.Token);
+                kioskInfo = await KioskDiscoveryService.DiscoverAsync(listenMs: 3000, ct: _cts.Token);
             }
             catch (Exception ex)
             {
