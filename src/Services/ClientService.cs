@@ -34,8 +34,7 @@ public class ClientService
         {
             string apiUrl = Core.Settings.EndPointUrl + "/Auth/loginClientV2";
             var req = new { username, password };
-            using var handler = new HttpClientHandler();
-            using var httpClient = new HttpClient(handler);
+            using var httpClient = new HttpClient();
             var content = new StringContent(JsonSerializer.Serialize(req, _writeOptions), Encoding.UTF8, "application/json");
             // The body is parsed whatever the HTTP status. A non-JSON body throws and ends up in
             // the catch block.
@@ -149,10 +148,9 @@ public class ClientService
         int statusCode = 0;
         try
         {
-            using var handler = new HttpClientHandler();
             // The other calls keep HttpClient's default timeout of 100 seconds. A timeout here
             // surfaces as an exception in the catch block.
-            using var httpClient = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(10) };
+            using var httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
             var response = await httpClient.GetAsync(endPoint);

@@ -218,8 +218,7 @@ public class TimeSyncService
 		try
 		{
 			string url = Settings.EndPointUrl.TrimEnd('/') + "/time";
-			using var handler = new HttpClientHandler();
-			using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(HttpTimeoutSeconds) };
+			using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(HttpTimeoutSeconds) };
 			var response = await client.GetAsync(url);
 			var raw = (await response.Content.ReadAsStringAsync() ?? "").Trim().Trim('"').Trim();
 
@@ -245,8 +244,7 @@ public class TimeSyncService
 	{
 		try
 		{
-			using var handler = new HttpClientHandler();
-			using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(HttpTimeoutSeconds) };
+			using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(HttpTimeoutSeconds) };
 			HttpResponseMessage response;
 			try
 			{

@@ -63,18 +63,13 @@ namespace ClassroomCrossApp.Views
         /// </summary>
         private void Init(string title, string detail, string yesText, string noText)
         {
-            var lbl = this.FindControl<TextBlock>("lblTitle")!;
-            var det = this.FindControl<TextBlock>("lblDetail")!;
-            var yes = this.FindControl<Button>("btnYes")!;
-            var no  = this.FindControl<Button>("btnNo")!;
+            lblTitle.Text = title;
+            lblDetail.Text = detail;
+            btnYes.Content = yesText;
+            btnNo.Content = noText;
 
-            lbl.Text = title;
-            det.Text = detail;
-            yes.Content = yesText;
-            no.Content = noText;
-
-            yes.Click += (_, _) => Respond(accepted: true);
-            no.Click  += (_, _) => Respond(accepted: false);
+            btnYes.Click += (_, _) => Respond(accepted: true);
+            btnNo.Click  += (_, _) => Respond(accepted: false);
 
             // X butonuyla kapatılırsa hayır say
             this.Closing += (s, e) =>
@@ -93,8 +88,7 @@ namespace ClassroomCrossApp.Views
             {
                 try
                 {
-                    var screens = this.Screens;
-                    var primary = screens.Primary;
+                    var primary = this.Screens.Primary;
                     if (primary != null)
                     {
                         var area = primary.WorkingArea;
@@ -153,9 +147,9 @@ namespace ClassroomCrossApp.Views
         {
             if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
             {
-                this.FindControl<Button>("btnYes")!.IsEnabled = false;
-                this.FindControl<Button>("btnNo")!.IsEnabled = false;
-                this.FindControl<TextBlock>("lblTitle")!.Text = "Saat güncelleniyor, lütfen bekleyin...";
+                btnYes.IsEnabled = false;
+                btnNo.IsEnabled = false;
+                lblTitle.Text = "Saat güncelleniyor, lütfen bekleyin...";
             }
             else
             {
@@ -171,11 +165,10 @@ namespace ClassroomCrossApp.Views
         {
             if (Avalonia.Threading.Dispatcher.UIThread.CheckAccess())
             {
-                this.FindControl<TextBlock>("lblTitle")!.Text = message;
-                this.FindControl<Button>("btnYes")!.IsEnabled = false;
-                var no = this.FindControl<Button>("btnNo")!;
-                no.IsEnabled = true;
-                no.Content = "Kapat";
+                lblTitle.Text = message;
+                btnYes.IsEnabled = false;
+                btnNo.IsEnabled = true;
+                btnNo.Content = "Kapat";
             }
             else
             {
