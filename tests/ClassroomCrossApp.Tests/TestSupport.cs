@@ -10,6 +10,9 @@ using PortalStub;
 
 [assembly: AvaloniaTestApplication(typeof(ClassroomCrossApp.Tests.TestAppBuilder))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// One application for the whole run: a per-test reset clears the UI dispatcher, and a pool
+// thread still posting from an earlier test would then create one that cannot run frames.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace ClassroomCrossApp.Tests;
 
